@@ -1,7 +1,12 @@
 // Stand-in for the native PDF printer driver library cdintf210.dll, which can't be had here:
 // a virtual printer kept in memory for the process. Functions and types as CDIntfCS.cs marshals
 // them: strings as UTF-8, a StringBuilder as a buffer of the given length, bool as a 4-byte int.
+// Documents are read and written with libqpdf.
+#include <qpdf/QPDF.hh>
+#include <qpdf/QPDFPageDocumentHelper.hh>
+#include <qpdf/QPDFWriter.hh>
 #include <cstring>
+#include <vector>
 #include <map>
 #include <string>
 #include <strings.h>
@@ -18,9 +23,17 @@ struct Printer {
 	int image = 0, language = 0;
 };
 
+struct Doc {
+	QPDF pdf;
+	int encryption = 0, permissions = 0, optimize = 0;
+	std::string owner, user;
+	bool linearize = false;
+};
+
 static std::string lastError, defaultPrinter;
 static std::map<std::string, Printer> printers;
 static std::map<intptr_t, Printer *> handles;
+static std::map<intptr_t, Doc *> docs;
 static intptr_t nextHandle = 1;
 
 static int fail(const std::string &msg) { lastError = msg; return -1; }
@@ -38,6 +51,15 @@ static Printer *printer(void *h)
 	fail("invalid printer handle");
 	return nullptr;
 }
+static Doc *doc(void *h)
+{
+	auto it = docs.find((intptr_t) h);
+	if (it != docs.end()) return it->second;
+	fail("no open document");
+	return nullptr;
+}
+static std::vector<QPDFObjectHandle> pages(Doc *d) { return d->pdf.getAllPages(); }
+static bool bit(int permissions, int b) { return (permissions & b) != 0; }
 
 extern "C" {
 void *DriverInit(const char *name)
@@ -100,6 +122,109 @@ int RestoreDefaultPrinter(void *h)
 int EnablePrinter(void *, const char *, const char *)
 {
 	return fail("EnablePrinter: the licence is refused; this stand-in enables no printer"), 0;
+}
+
+int DocOpen(void **ph, const char *file, const char *password)
+{
+	Doc *d = new Doc;
+	try {
+		d->pdf.setSuppressWarnings(true);
+		d->pdf.processFile(file ? file : "", password ? password : "");
+		// Stream data is copied at once, so that a source closed after Append or Merge isn't read again.
+		d->pdf.setImmediateCopyFrom(true);
+	} catch (std::exception &e) {
+		delete d;
+		return fail(e.what());
+	}
+	docs[nextHandle] = d;
+	*ph = (void *) nextHandle++;
+	return 0;
+}
+int DocClose(void *h)
+{
+	Doc *d = doc(h);
+	if (!d) return -1;
+	docs.erase((intptr_t) h);
+	delete d;
+	return 0;
+}
+int DocSave(void *h, const char *file)
+{
+	Doc *d = doc(h);
+	if (!d) return -1;
+	try {
+		QPDFWriter w(d->pdf, file);
+		int p = d->permissions;
+		if (d->encryption == 2)
+			w.setR2EncryptionParametersInsecure(d->user.c_str(), d->owner.c_str(), bit(p, 4), bit(p, 8), bit(p, 16), bit(p, 32));
+		else if (d->encryption == 3)
+			w.setR3EncryptionParametersInsecure(d->user.c_str(), d->owner.c_str(), bit(p, 512), bit(p, 16), bit(p, 1024),
+				bit(p, 32), bit(p, 256), bit(p, 8), !bit(p, 4) ? qpdf_r3p_none : bit(p, 2048) ? qpdf_r3p_full : qpdf_r3p_low);
+		w.setLinearization(d->linearize);
+		if (d->optimize > 0) w.setObjectStreamMode(qpdf_o_generate);
+		w.write();
+	} catch (std::exception &e) {
+		return fail(e.what());
+	}
+	return 0;
+}
+int DocAppend(void *h, void *src)
+{
+	Doc *d = doc(h), *s = doc(src);
+	if (!d || !s) return -1;
+	QPDFPageDocumentHelper helper(d->pdf);
+	for (auto &page : pages(s)) helper.addPage(page, false);
+	return 0;
+}
+int DocMerge(void *h, void *src, BOOL repeat, BOOL above)
+{
+	Doc *d = doc(h), *s = doc(src);
+	if (!d || !s) return -1;
+	auto from = pages(s), to = pages(d);
+	if (from.empty()) return fail("the source document has no pages");
+	d->pdf.pushInheritedAttributesToPage();
+	for (size_t i = 0; i < to.size() && (repeat || i < from.size()); i++) {
+		QPDFPageObjectHelper page(to[i]);
+		auto form = d->pdf.copyForeignObject(QPDFPageObjectHelper(from[i % from.size()]).getFormXObjectForPage());
+		auto resources = page.getAttribute("/Resources", true);
+		if (!resources.isDictionary()) to[i].replaceKey("/Resources", resources = QPDFObjectHandle::newDictionary());
+		if (!resources.hasKey("/XObject")) resources.replaceKey("/XObject", QPDFObjectHandle::newDictionary());
+		int suffix = 0;
+		std::string name = resources.getUniqueResourceName("/Fx", suffix);
+		resources.getKey("/XObject").replaceKey(name, form);
+		std::string placed = page.placeFormXObject(form, name, page.getTrimBox().getArrayAsRectangle());
+		if (above) page.addPageContents(QPDFObjectHandle::newStream(&d->pdf, "q\n"), true);
+		page.addPageContents(QPDFObjectHandle::newStream(&d->pdf, above ? "\nQ\n" + placed : placed), !above);
+	}
+	return 0;
+}
+static int encrypt(void *h, int revision, const char *owner, const char *user, int permissions)
+{
+	Doc *d = doc(h);
+	if (!d) return -1;
+	d->encryption = revision;
+	d->owner = owner ? owner : "";
+	d->user = user ? user : "";
+	d->permissions = permissions;
+	return 0;
+}
+int DocEncrypt(void *h, const char *owner, const char *user, int permissions) { return encrypt(h, 2, owner, user, permissions); }
+int DocEncrypt128(void *h, const char *owner, const char *user, int permissions) { return encrypt(h, 3, owner, user, permissions); }
+int DocLinearize(void *h)
+{
+	Doc *d = doc(h);
+	if (d) d->linearize = true;
+	return d ? 0 : -1;
+}
+int DocOptimize(void *h, int level)
+{
+	Doc *d = doc(h);
+	if (d) d->optimize = level;
+	return d ? 0 : -1;
+}
+BOOL SetLicenseKey(const char *, const char *)
+{
+	return fail("SetLicenseKey: the licence is refused"), 0;
 }
 void GetLastErrorMsg(char *msg, int max) { put(msg, max, lastError); }
 }
