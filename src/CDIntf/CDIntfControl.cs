@@ -176,7 +176,15 @@ namespace CDIntf
 					fCapture = false;
 					SetPrinterParamInt("options", (int) (nOptions & ~BroadcastMessages));
                     CDintfDll.SendMessagesTo(hintf, "");
-					eventMonitor.DestroyHandle();
+					try
+					{
+						eventMonitor.DestroyHandle();
+					}
+					catch (InvalidCastException)
+					{
+						// Mono's X11 driver throws here for a window that no Control owns.
+						eventMonitor.ReleaseHandle();
+					}
 					eventMonitor = null;
 				}
 				return true;
@@ -309,6 +317,7 @@ namespace CDIntf
 				// driver and this window agree on it.
 				nEvent = RegisterWindowMessage("PDF Driver Event");
 				CreateParams cp = new CreateParams();
+				cp.Caption = "";
 				CreateHandle(cp);				
 				StringBuilder buffer = new StringBuilder(256);
 				GetClassName(Handle, buffer, buffer.Capacity);

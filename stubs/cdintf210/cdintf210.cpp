@@ -1,11 +1,16 @@
 // Stand-in for the native PDF printer driver library cdintf210.dll, which can't be had here:
 // a virtual printer kept in memory for the process. Functions and types as CDIntfCS.cs marshals
 // them: strings as UTF-8, a StringBuilder as a buffer of the given length, bool as a 4-byte int.
-// Documents are read and written with libqpdf.
+// Documents are read and written with libqpdf. It also stands in for the user32.dll calls of
+// EventMonitor (reached as libuser32.so), and hands driver events to the window's WndProc through
+// Mono's embedding API, whose symbols come from the running mono executable.
+#include <mono/metadata/appdomain.h>
+#include <mono/metadata/object.h>
 #include <qpdf/QPDF.hh>
 #include <qpdf/QPDFPageDocumentHelper.hh>
 #include <qpdf/QPDFWriter.hh>
 #include <cstring>
+#include <filesystem>
 #include <vector>
 #include <map>
 #include <string>
@@ -21,6 +26,17 @@ struct Printer {
 	std::map<std::string, std::string, NoCase> str;
 	std::map<std::string, int, NoCase> num;
 	int image = 0, language = 0;
+	std::string window;
+};
+struct Bookmark {
+	int parent;
+	std::string title;
+	size_t page;
+};
+struct Job {
+	int id;
+	QPDF pdf;
+	std::vector<Bookmark> bookmarks;
 };
 
 struct Doc {
@@ -35,6 +51,10 @@ static std::map<std::string, Printer> printers;
 static std::map<intptr_t, Printer *> handles;
 static std::map<intptr_t, Doc *> docs;
 static intptr_t nextHandle = 1;
+static std::map<std::string, unsigned> messages;
+static std::map<std::string, void *> windows;
+static Job *running;
+static int jobCount;
 
 static int fail(const std::string &msg) { lastError = msg; return -1; }
 static void put(char *buf, int len, const std::string &s)
@@ -60,6 +80,61 @@ static Doc *doc(void *h)
 }
 static std::vector<QPDFObjectHandle> pages(Doc *d) { return d->pdf.getAllPages(); }
 static bool bit(int permissions, int b) { return (permissions & b) != 0; }
+
+extern "C" unsigned RegisterWindowMessage(const char *name)
+{
+	auto it = messages.find(name);
+	if (it != messages.end()) return it->second;
+	unsigned id = 0xC000 + messages.size();
+	return messages[name] = id;
+}
+
+/// Calls the WndProc of the window that the printer sends to, as SendMessage would.
+static void send(Printer &p, int event, Job &job)
+{
+	auto w = windows.find(p.window);
+	if (!(p.num["Options"] & 0x20) || w == windows.end()) return;
+	MonoImage *forms = mono_image_loaded("System.Windows.Forms");
+	MonoClass *native = mono_class_from_name(forms, "System.Windows.Forms", "NativeWindow");
+	void *hwnd = w->second, *hdc = &job;
+	void *find[] = {&hwnd};
+	MonoObject *exception = nullptr, *window = mono_runtime_invoke(mono_class_get_method_from_name(native, "FromHandle", 1), nullptr, find, &exception);
+	if (!window) return;
+	int msg = RegisterWindowMessage("PDF Driver Event");
+	intptr_t wparam = event | (job.id << 16);
+	void *create[] = {&hwnd, &msg, &wparam, &hdc};
+	MonoClass *message = mono_class_from_name(forms, "System.Windows.Forms", "Message");
+	MonoObject *m = mono_runtime_invoke(mono_class_get_method_from_name(message, "Create", 4), nullptr, create, &exception);
+	void *args[] = {mono_object_unbox(m)};
+	mono_runtime_invoke(mono_object_get_virtual_method(window, mono_class_get_method_from_name(native, "WndProc", 1)), window, args, &exception);
+}
+
+/// Writes the job's bookmarks as the outline of its file, all entries open.
+static void outline(Job &job)
+{
+	if (job.bookmarks.empty()) return;
+	auto pages = job.pdf.getAllPages();
+	std::vector<QPDFObjectHandle> items{job.pdf.makeIndirectObject(QPDFObjectHandle::parse("<< /Type /Outlines >>"))};
+	std::vector<int> counts(job.bookmarks.size() + 1);
+	for (auto &b : job.bookmarks) {
+		auto item = job.pdf.makeIndirectObject(QPDFObjectHandle::newDictionary());
+		item.replaceKey("/Title", QPDFObjectHandle::newUnicodeString(b.title));
+		item.replaceKey("/Dest", QPDFObjectHandle::parse("[null /Fit]"));
+		item.getKey("/Dest").setArrayItem(0, pages[b.page]);
+		auto parent = items[b.parent];
+		item.replaceKey("/Parent", parent);
+		if (parent.hasKey("/Last")) {
+			parent.getKey("/Last").replaceKey("/Next", item);
+			item.replaceKey("/Prev", parent.getKey("/Last"));
+		} else
+			parent.replaceKey("/First", item);
+		parent.replaceKey("/Last", item);
+		items.push_back(item);
+		for (int up = b.parent; up >= 0; up = up ? job.bookmarks[up - 1].parent : -1)
+			items[up].replaceKey("/Count", QPDFObjectHandle::newInteger(++counts[up]));
+	}
+	job.pdf.getRoot().replaceKey("/Outlines", items[0]);
+}
 
 extern "C" {
 void *DriverInit(const char *name)
@@ -124,21 +199,24 @@ int EnablePrinter(void *, const char *, const char *)
 	return fail("EnablePrinter: the licence is refused; this stand-in enables no printer"), 0;
 }
 
+/// Returns the document's page count.
 int DocOpen(void **ph, const char *file, const char *password)
 {
 	Doc *d = new Doc;
+	int count;
 	try {
 		d->pdf.setSuppressWarnings(true);
 		d->pdf.processFile(file ? file : "", password ? password : "");
 		// Stream data is copied at once, so that a source closed after Append or Merge isn't read again.
 		d->pdf.setImmediateCopyFrom(true);
+		count = pages(d).size();
 	} catch (std::exception &e) {
 		delete d;
 		return fail(e.what());
 	}
 	docs[nextHandle] = d;
 	*ph = (void *) nextHandle++;
-	return 0;
+	return count;
 }
 int DocClose(void *h)
 {
@@ -225,6 +303,62 @@ int DocOptimize(void *h, int level)
 BOOL SetLicenseKey(const char *, const char *)
 {
 	return fail("SetLicenseKey: the licence is refused"), 0;
+}
+int DocPrint(void *h, const char *printerName, int start, int end, int copies)
+{
+	Doc *d = doc(h);
+	if (!d) return -1;
+	auto it = printers.find(printerName ? printerName : "");
+	if (it == printers.end()) return fail(std::string("unknown printer: ") + (printerName ? printerName : ""));
+	auto from = pages(d);
+	if (start < 1 || end < start || end > (int) from.size()) return fail("the page range is outside the document");
+	Printer &p = it->second;
+	Job job;
+	job.id = ++jobCount;
+	running = &job;
+	int result = 0;
+	try {
+		job.pdf.emptyPDF();
+		QPDFPageDocumentHelper helper(job.pdf);
+		send(p, 5, job);
+		send(p, 13, job);
+		for (int copy = 0; copy < copies; copy++)
+			for (int i = start - 1; i < end; i++) {
+				auto pages = job.pdf.getAllPages();
+				helper.addPage(copy ? QPDFPageObjectHelper(pages[i - start + 1]).shallowCopyPage() : QPDFPageObjectHelper(from[i]), false);
+				send(p, 6, job);
+				send(p, 7, job);
+			}
+		send(p, 8, job);
+		outline(job);
+		QPDFWriter(job.pdf, (std::filesystem::path(p.str["File Location"]) / p.str["File Name"]).c_str()).write();
+		send(p, 12, job);
+	} catch (std::exception &e) {
+		result = fail(e.what());
+	}
+	running = nullptr;
+	return result;
+}
+int SetBookmark(void *hDC, int parent, const char *title)
+{
+	if (!running || hDC != running) return fail("SetBookmark: no print job with this hDC");
+	auto &marks = running->bookmarks;
+	if (parent < 0 || parent > (int) marks.size()) return fail("SetBookmark: no such parent bookmark");
+	marks.push_back({parent, title ? title : "", running->pdf.getAllPages().size() - 1});
+	return marks.size();
+}
+int SendMessagesTo(void *h, const char *windowClass)
+{
+	Printer *p = printer(h);
+	if (p) p->window = windowClass ? windowClass : "";
+	return p != nullptr;
+}
+int GetClassName(void *hwnd, char *name, int len)
+{
+	std::string s = "PDFEventWindow" + std::to_string((intptr_t) hwnd);
+	windows[s] = hwnd;
+	put(name, len, s);
+	return s.size();
 }
 void GetLastErrorMsg(char *msg, int max) { put(msg, max, lastError); }
 }
