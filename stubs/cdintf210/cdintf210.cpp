@@ -3,14 +3,25 @@
 // them: strings as UTF-8, a StringBuilder as a buffer of the given length, bool as a 4-byte int.
 // Documents are read and written with libqpdf. It also stands in for the user32.dll calls of
 // EventMonitor (reached as libuser32.so), and hands driver events to the window's WndProc through
-// Mono's embedding API, whose symbols come from the running mono executable.
+// Mono's embedding API, whose symbols come from the running mono executable. Exports read the
+// document with poppler-cpp and write JPEG files with libjpeg.
+#include <cstdio>
+#include <jpeglib.h>
+#include <poppler-document.h>
+#include <poppler-page-renderer.h>
+#include <poppler-page.h>
 #include <mono/metadata/appdomain.h>
 #include <mono/metadata/object.h>
 #include <qpdf/QPDF.hh>
 #include <qpdf/QPDFPageDocumentHelper.hh>
 #include <qpdf/QPDFWriter.hh>
+#include <algorithm>
 #include <cstring>
 #include <filesystem>
+#include <fstream>
+#include <functional>
+#include <memory>
+#include <sstream>
 #include <vector>
 #include <map>
 #include <string>
@@ -134,6 +145,87 @@ static void outline(Job &job)
 			items[up].replaceKey("/Count", QPDFObjectHandle::newInteger(++counts[up]));
 	}
 	job.pdf.getRoot().replaceKey("/Outlines", items[0]);
+}
+
+typedef std::vector<std::unique_ptr<poppler::page>> Pages;
+
+/// Runs an export on the open document as poppler reads it from qpdf's output in memory.
+static int exportDoc(void *h, const std::function<void(Pages &)> &write)
+{
+	Doc *d = doc(h);
+	if (!d) return -1;
+	try {
+		QPDFWriter w(d->pdf);
+		w.setOutputMemory();
+		w.setPreserveEncryption(false);
+		w.write();
+		auto data = w.getBufferSharedPointer();
+		std::unique_ptr<poppler::document> pdf(poppler::document::load_from_raw_data((const char *) data->getBuffer(), data->getSize()));
+		if (!pdf) return fail("poppler can't read the document");
+		Pages pages;
+		for (int i = 0; i < pdf->pages(); i++) pages.emplace_back(pdf->create_page(i));
+		write(pages);
+	} catch (std::exception &e) {
+		return fail(e.what());
+	}
+	return 0;
+}
+static void save(const std::string &name, const std::string &content)
+{
+	std::ofstream out(name, std::ios::binary);
+	if (!out.write(content.data(), content.size())) throw std::runtime_error("can't write " + name);
+}
+/// out.html gives out1.html, out2.html, ... for the pages.
+static std::string numbered(const std::string &name, size_t page)
+{
+	size_t dot = name.rfind('.');
+	if (dot == std::string::npos || name.find('/', dot) != std::string::npos) dot = name.size();
+	return name.substr(0, dot) + std::to_string(page) + name.substr(dot);
+}
+static std::string utf8(const poppler::ustring &s)
+{
+	auto bytes = s.to_utf8();
+	return std::string(bytes.begin(), bytes.end());
+}
+/// The page's text in physical layout, a line each.
+static std::vector<std::string> lines(poppler::page &page)
+{
+	std::string text = utf8(page.text(poppler::rectf(), poppler::page::physical_layout));
+	text.erase(std::remove(text.begin(), text.end(), '\f'), text.end());
+	std::istringstream in(text);
+	std::vector<std::string> result;
+	for (std::string line; std::getline(in, line, '\n');) result.push_back(line);
+	return result;
+}
+/// The columns of a line, split at gaps of two or more spaces.
+static std::vector<std::string> columns(const std::string &line)
+{
+	std::vector<std::string> result;
+	for (size_t start = line.find_first_not_of(' '), gap; start != std::string::npos; start = line.find_first_not_of(' ', gap)) {
+		gap = line.find("  ", start);
+		result.push_back(line.substr(start, gap - start));
+	}
+	return result;
+}
+static std::string xml(const std::string &s)
+{
+	std::string out;
+	for (char c : s) out += c == '&' ? "&amp;" : c == '<' ? "&lt;" : c == '>' ? "&gt;" : c == '"' ? "&quot;" : std::string(1, c);
+	return out;
+}
+static std::string rtf(const std::string &s)
+{
+	std::string out;
+	for (size_t i = 0; i < s.size();) {
+		unsigned c = (unsigned char) s[i++];
+		if (c >= 0x80) {
+			int more = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : 1;
+			for (c &= 0x3F >> more; more-- && i < s.size();) c = c << 6 | (s[i++] & 0x3F);
+			out += c > 0xFFFF ? "?" : "\\u" + std::to_string((short) c) + "?";
+		} else
+			out += c == '\t' ? "\\tab " : strchr("\\{}", c) ? std::string{'\\', (char) c} : std::string(1, (char) c);
+	}
+	return out;
 }
 
 extern "C" {
@@ -359,6 +451,93 @@ int GetClassName(void *hwnd, char *name, int len)
 	windows[s] = hwnd;
 	put(name, len, s);
 	return s.size();
+}
+int DocConvertToRTF(void *h, const char *file, unsigned options, BOOL useTabs)
+{
+	return exportDoc(h, [&](Pages &pages) {
+		bool isRtf = options != 3;
+		std::string out = isRtf ? "{\\rtf1\\ansi\\deff0{\\fonttbl{\\f0\\fmodern Courier New;}}\n" : "";
+		for (size_t i = 0; i < pages.size(); i++) {
+			if (i) out += isRtf ? "\\page\n" : "\f";
+			for (auto &line : lines(*pages[i])) {
+				std::string text = line;
+				if (useTabs) {
+					text.clear();
+					for (auto &column : columns(line)) text += (text.empty() ? "" : "\t") + column;
+				}
+				out += isRtf ? rtf(text) + "\\par\n" : text + "\n";
+			}
+		}
+		save(file, isRtf ? out + "}\n" : out);
+	});
+}
+int DocConvertToHTML(void *h, const char *file, unsigned options)
+{
+	return exportDoc(h, [&](Pages &pages) {
+		std::string head = "<!DOCTYPE html>\n<html><head><meta charset=\"utf-8\"></head><body>\n", out = head;
+		for (size_t i = 0; i < pages.size(); i++) {
+			if (options == 1) {
+				auto box = pages[i]->page_rect();
+				out += "<div style=\"position:relative;width:" + std::to_string(box.width()) + "pt;height:" + std::to_string(box.height()) + "pt\">\n";
+				for (auto &t : pages[i]->text_list())
+					out += "<span style=\"position:absolute;left:" + std::to_string(t.bbox().x()) + "pt;top:" + std::to_string(t.bbox().y()) + "pt\">" + xml(utf8(t.text())) + "</span>\n";
+				out += "</div>\n";
+			} else {
+				out += "<pre>\n";
+				for (auto &line : lines(*pages[i])) out += xml(line) + "\n";
+				out += "</pre>\n";
+			}
+			if (options == 3) save(numbered(file, i + 1), out + "</body></html>\n"), out = head;
+		}
+		if (options != 3) save(file, out + "</body></html>\n");
+	});
+}
+int DocConvertToJPEG(void *h, const char *file, unsigned resolution, unsigned level)
+{
+	return exportDoc(h, [&](Pages &pages) {
+		poppler::page_renderer renderer;
+		renderer.set_image_format(poppler::image::format_rgb24);
+		for (size_t i = 0; i < pages.size(); i++) {
+			poppler::image image = renderer.render_page(pages[i].get(), resolution, resolution);
+			std::string name = pages.size() == 1 ? file : numbered(file, i + 1);
+			FILE *out = image.is_valid() ? fopen(name.c_str(), "wb") : nullptr;
+			if (!out) throw std::runtime_error("can't render or write " + name);
+			jpeg_compress_struct c;
+			jpeg_error_mgr errors;
+			c.err = jpeg_std_error(&errors);
+			jpeg_create_compress(&c);
+			jpeg_stdio_dest(&c, out);
+			c.image_width = image.width();
+			c.image_height = image.height();
+			c.input_components = 3;
+			c.in_color_space = JCS_RGB;
+			jpeg_set_defaults(&c);
+			jpeg_set_quality(&c, level * 10, TRUE);
+			jpeg_start_compress(&c, TRUE);
+			for (JSAMPROW row; c.next_scanline < c.image_height; jpeg_write_scanlines(&c, &row, 1))
+				row = (JSAMPROW) image.const_data() + c.next_scanline * image.bytes_per_row();
+			jpeg_finish_compress(&c);
+			jpeg_destroy_compress(&c);
+			fclose(out);
+		}
+	});
+}
+int DocConvertToEXCEL(void *h, const char *file, unsigned options)
+{
+	return exportDoc(h, [&](Pages &pages) {
+		std::string out = "<?xml version=\"1.0\"?>\n<Workbook xmlns=\"urn:schemas-microsoft-com:office:spreadsheet\" "
+			"xmlns:ss=\"urn:schemas-microsoft-com:office:spreadsheet\">\n";
+		for (size_t i = 0; i < pages.size(); i++) {
+			if (i == 0 || options == 1)
+				out += std::string(i ? "</Table></Worksheet>\n" : "") + "<Worksheet ss:Name=\"Sheet" + std::to_string(i + 1) + "\"><Table>\n";
+			for (auto &line : lines(*pages[i])) {
+				out += "<Row>";
+				for (auto &cell : columns(line)) out += "<Cell><Data ss:Type=\"String\">" + xml(cell) + "</Data></Cell>";
+				out += "</Row>\n";
+			}
+		}
+		save(file, out + "</Table></Worksheet>\n</Workbook>\n");
+	});
 }
 void GetLastErrorMsg(char *msg, int max) { put(msg, max, lastError); }
 }
