@@ -416,8 +416,8 @@ int DocPrint(void *h, const char *printerName, int start, int end, int copies)
 		send(p, 13, job);
 		for (int copy = 0; copy < copies; copy++)
 			for (int i = start - 1; i < end; i++) {
-				auto pages = job.pdf.getAllPages();
-				helper.addPage(copy ? QPDFPageObjectHelper(pages[i - start + 1]).shallowCopyPage() : QPDFPageObjectHelper(from[i]), false);
+				// Later copies repeat the pages that the first copy added.
+				helper.addPage(copy ? QPDFPageObjectHelper(job.pdf.getAllPages()[i - start + 1]).shallowCopyPage() : QPDFPageObjectHelper(from[i]), false);
 				send(p, 6, job);
 				send(p, 7, job);
 			}
