@@ -4,18 +4,16 @@ using Xunit;
 
 public class DocumentTests
 {
-	static string Saved(string name) { return Path.Combine(Path.GetTempPath(), name); }
-
 	[Fact]
 	public void AppendAddsTheSourcePagesAfterTheLast()
 	{
 		var doc = new PDFDocumentControl();
 		Assert.True(doc.Open(Pdf.Make("base.pdf", 700, "Alpha", "Beta"), null));
 		Assert.True(doc.Append(Pdf.Make("more.pdf", 700, "Gamma"), ""));
-		Assert.True(doc.Save(Saved("appended.pdf")));
+		Assert.True(doc.Save(Pdf.Temp("appended.pdf")));
 		Assert.True(doc.Close());
-		Assert.Contains("Pages:           3", Pdf.Run("pdfinfo", Saved("appended.pdf")));
-		Assert.Equal("Alpha\n\fBeta\n\fGamma\n\f", Pdf.Run("pdftotext", "-raw " + Saved("appended.pdf") + " -"));
+		Assert.Contains("Pages:           3", Pdf.Run("pdfinfo", Pdf.Temp("appended.pdf")));
+		Assert.Equal("Alpha\n\fBeta\n\fGamma\n\f", Pdf.Run("pdftotext", "-raw " + Pdf.Temp("appended.pdf") + " -"));
 	}
 
 	[Theory]
@@ -26,9 +24,9 @@ public class DocumentTests
 		var doc = new PDFDocumentControl();
 		doc.Open(Pdf.Make("base3.pdf", 700, "Base1", "Base2", "Base3"), "");
 		Assert.True(doc.Merge(Pdf.Make("over.pdf", 400, "Over1", "Over2"), "", options));
-		doc.Save(Saved("merged.pdf"));
+		doc.Save(Pdf.Temp("merged.pdf"));
 		doc.Close();
-		Assert.Equal(text, Pdf.Run("pdftotext", "-raw " + Saved("merged.pdf") + " -"));
+		Assert.Equal(text, Pdf.Run("pdftotext", "-raw " + Pdf.Temp("merged.pdf") + " -"));
 	}
 
 	[Theory]
@@ -39,13 +37,13 @@ public class DocumentTests
 		var doc = new PDFDocumentControl();
 		doc.Open(Pdf.Make("plain.pdf", 700, "Secret"), "");
 		Assert.True(bits128 ? doc.Encrypt128("owner", "user", 4 | 16) : doc.Encrypt("owner", "user", 4 | 16));
-		Assert.True(doc.Save(Saved("encrypted.pdf")));
+		Assert.True(doc.Save(Pdf.Temp("encrypted.pdf")));
 		doc.Close();
-		Assert.Contains(revision, File.ReadAllText(Saved("encrypted.pdf")));
-		Assert.False(doc.Open(Saved("encrypted.pdf"), ""));
-		Assert.True(doc.Open(Saved("encrypted.pdf"), "user"));
-		Assert.True(doc.Open(Saved("encrypted.pdf"), "owner"));
-		Assert.Contains("print:yes copy:yes change:no addNotes:no", Pdf.Run("pdfinfo", "-upw user " + Saved("encrypted.pdf")));
+		Assert.Contains(revision, File.ReadAllText(Pdf.Temp("encrypted.pdf")));
+		Assert.False(doc.Open(Pdf.Temp("encrypted.pdf"), ""));
+		Assert.True(doc.Open(Pdf.Temp("encrypted.pdf"), "user"));
+		Assert.True(doc.Open(Pdf.Temp("encrypted.pdf"), "owner"));
+		Assert.Contains("print:yes copy:yes change:no addNotes:no", Pdf.Run("pdfinfo", "-upw user " + Pdf.Temp("encrypted.pdf")));
 	}
 
 	[Fact]
@@ -54,15 +52,15 @@ public class DocumentTests
 		var doc = new PDFDocumentControl();
 		doc.Open(Pdf.Make("small.pdf", 700, "One", "Two"), "");
 		doc.Optimize(0);
-		doc.Save(Saved("plain.pdf"));
+		doc.Save(Pdf.Temp("plain.pdf"));
 		doc.Optimize(2);
-		doc.Save(Saved("optimized.pdf"));
+		doc.Save(Pdf.Temp("optimized.pdf"));
 		Assert.True(doc.Linearize());
-		doc.Save(Saved("linearized.pdf"));
-		Assert.DoesNotContain("/ObjStm", File.ReadAllText(Saved("plain.pdf")));
-		Assert.Contains("/ObjStm", File.ReadAllText(Saved("optimized.pdf")));
-		Assert.Contains("Optimized:       no", Pdf.Run("pdfinfo", Saved("optimized.pdf")));
-		Assert.Contains("Optimized:       yes", Pdf.Run("pdfinfo", Saved("linearized.pdf")));
+		doc.Save(Pdf.Temp("linearized.pdf"));
+		Assert.DoesNotContain("/ObjStm", File.ReadAllText(Pdf.Temp("plain.pdf")));
+		Assert.Contains("/ObjStm", File.ReadAllText(Pdf.Temp("optimized.pdf")));
+		Assert.Contains("Optimized:       no", Pdf.Run("pdfinfo", Pdf.Temp("optimized.pdf")));
+		Assert.Contains("Optimized:       yes", Pdf.Run("pdfinfo", Pdf.Temp("linearized.pdf")));
 	}
 
 	[Fact]
@@ -71,14 +69,14 @@ public class DocumentTests
 		var doc = new PDFDocumentControl();
 		var driver = new CDIntfControl();
 		Assert.False(doc.Close());
-		Assert.False(doc.Open(Saved("missing.pdf"), ""));
+		Assert.False(doc.Open(Pdf.Temp("missing.pdf"), ""));
 		Assert.Contains("missing.pdf", driver.GetLastErrorMsg());
 		Assert.False(doc.Open(Pdf.Write("text.pdf", "not a PDF at all"), ""));
-		Assert.False(doc.Append(Saved("missing.pdf"), ""));
+		Assert.False(doc.Append(Pdf.Temp("missing.pdf"), ""));
 		Assert.True(doc.Open(Pdf.Make("ok.pdf", 700, "Ok"), ""));
 		Assert.True(doc.Close());
 		Assert.False(doc.Close());
-		Assert.False(doc.Save(Saved("closed.pdf")));
+		Assert.False(doc.Save(Pdf.Temp("closed.pdf")));
 	}
 
 	[Fact]

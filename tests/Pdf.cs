@@ -34,11 +34,12 @@ static class Pdf
 		return Write(name, pdf.ToString());
 	}
 
+	public static string Temp(string name) { return Path.Combine(Path.GetTempPath(), name); }
+
 	public static string Write(string name, string text)
 	{
-		string path = Path.Combine(Path.GetTempPath(), name);
-		File.WriteAllText(path, text);
-		return path;
+		File.WriteAllText(Temp(name), text);
+		return Temp(name);
 	}
 
 	public static string Run(string tool, string args)
