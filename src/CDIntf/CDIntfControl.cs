@@ -340,9 +340,9 @@ namespace CDIntf
 						// WParam packs two values: the low 16 bits hold the event type and the
 						// bits above them hold the job id. Example: 0x00070006 gives event 6
 						// (StartPage) for job 7.
-						ushort nEventType = (ushort) (((System.IntPtr)aMessage.WParam).ToInt32() & 0xffff);
-						int nJobId = ((System.IntPtr)aMessage.WParam).ToInt32() >> 16;
-						IntPtr hDC = (IntPtr) aMessage.LParam;
+						ushort nEventType = (ushort) (aMessage.WParam.ToInt32() & 0xffff);
+						int nJobId = aMessage.WParam.ToInt32() >> 16;
+						IntPtr hDC = aMessage.LParam;
 
 						switch (nEventType)
 						{
