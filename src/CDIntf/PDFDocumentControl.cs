@@ -119,16 +119,15 @@ namespace CDIntf
 		}
 		public bool ExportToJPEG(String FileName, acJpegExportOptions JpegOptions)
 		{
-			uint Temp, Res, Qu;
+			uint Res, Qu;
 			// Default carries no quality or resolution, so Medium is used instead.
 			if (JpegOptions == acJpegExportOptions.acJpegExportOptionsDefault)
 				JpegOptions = acJpegExportOptions.acJpegExportOptionsMedium;
 
-			Temp = (uint) JpegOptions;
 			// Low 16 bits give the quality level and the high bits give the resolution. Example:
 			// Medium gives 7 and 300.
-			Qu = Temp & 0xffff;
-			Res = Temp >> 16;
+			Qu = (uint) JpegOptions & 0xffff;
+			Res = (uint) JpegOptions >> 16;
 
 			if (CDintfDll.DocConvertToJPEG(hDoc, FileName, Res, Qu) < 0) return false;
 
